@@ -1,0 +1,11 @@
+using Crestron.SimplSharp;                          			// For Basic SIMPL# Classes
+using Crestron.SimplSharp.Reflection;
+
+namespace Janus.Comms
+{
+    /// <summary>
+    /// Delegates a callback that passes a string back to the caller.
+    /// </summary>
+    /// <param name="str">the data to be passed</param>
+    delegate void StringParamDelegate(SimplSharpString str);
+}
