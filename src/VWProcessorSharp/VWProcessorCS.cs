@@ -5,7 +5,6 @@ using Crestron.SimplSharp.Net.Https;
 using Janus.Comms;
 using Janus.Debug;
 using Janus.MessageHandler;
-using Janus.MessageHandler.RequestResponse;
 using Janus.StandardTypes;
 using Janus.Timer;
 using Newtonsoft.Json;
@@ -680,8 +679,8 @@ namespace VWProcessorSharp
         }
 
         /// <summary>
-        /// Polled counterpart of the websocket canvas handler. This reply carries no mute state, so
-        /// the stored mute is re-sent unchanged.
+        /// Polled counterpart of the websocket canvas handler; the reply's mute state is reported
+        /// and stored.
         /// </summary>
         void processCanvasUpdate(CANVAS canvasUpdate)
         {
@@ -689,7 +688,7 @@ namespace VWProcessorSharp
 
             if (canvasId >= 0 && canvasId < canvasMute.Length)
             {
-                updateMuteFb((ushort)canvasId, canvasMute[canvasId]);
+                updateMuteFb((ushort)canvasId, canvasUpdate.c_value.AudioMute);
 
                 // Same throttling rule as the websocket path, so a poll during a local change
                 // cannot undo the user's volume.

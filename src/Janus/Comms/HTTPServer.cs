@@ -4,10 +4,6 @@ using Crestron.SimplSharp.Net.Http;
 
 namespace Janus.Comms
 {
-	interface IServerRequestHandler {
-		void HandleResponse (string json);
-	};
-
 	class HTTPServer
 	{
 		private IServerRequestHandler _requestHandler;

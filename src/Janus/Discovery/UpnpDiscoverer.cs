@@ -19,7 +19,7 @@ namespace Janus.Discovery
         private Comms.HTTPClient httpFetch = new Comms.HTTPClient();
         private Timer.AsyncTimer _PollingTimer = null;
 
-        public UpnpDiscoverer() { }
+        public UpnpDiscoverer() { httpFetch.Initialise(null); }
 
         public string PrinterName
         {

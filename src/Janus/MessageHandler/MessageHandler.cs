@@ -7,6 +7,7 @@ using Janus.Comms;
 using Janus.Timer;
 using Janus.Debug;
 using Janus.Utils;
+using Boolean = System.Boolean;
 
 namespace Janus.MessageHandler
 {
