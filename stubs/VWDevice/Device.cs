@@ -120,10 +120,11 @@ namespace VWDevice
                     string user = "";
                     if (headers.ContainsKey("authorization") && headers["authorization"].StartsWith("Basic "))
                         user = " user=" + Encoding.UTF8.GetString(Convert.FromBase64String(headers["authorization"].Substring(6))).Split(':')[0];
-                    Served(start[0] + " " + start[1] + (text.Length > 0 ? " " + text : "") + user);
+                    string line = start[0] + " " + start[1] + (text.Length > 0 ? " " + text : "") + user;
 
                     if (headers.ContainsKey("upgrade") && headers["upgrade"].ToLowerInvariant() == "websocket")
                     {
+                        Served(line);
                         string accept = Convert.ToBase64String(SHA1.HashData(Encoding.ASCII.GetBytes(
                             headers["sec-websocket-key"] + "258EAFA5-E914-47DA-95CA-C5AB0DC85B11")));
                         Write(stream, "HTTP/1.1 101 Switching Protocols\r\nUpgrade: websocket\r\nConnection: Upgrade\r\nSec-WebSocket-Accept: " + accept + "\r\n\r\n");
@@ -132,6 +133,7 @@ namespace VWDevice
                     }
                     int code;
                     string reply = Handle(start[0], start[1], text, out code);
+                    Served(line);
                     byte[] replyBytes = Encoding.UTF8.GetBytes(reply);
                     Write(stream, "HTTP/1.1 " + code + " " + (code == 200 ? "OK" : code == 404 ? "Not Found" : "Bad Request") +
                         "\r\nContent-Type: application/json\r\nContent-Length: " + replyBytes.Length + "\r\n\r\n" + reply);

@@ -15,8 +15,11 @@ namespace VWProcessorSharp.Tests
     /// </summary>
     class Host
     {
+        private static int _hosts;
         private readonly Dictionary<string, string> _outputs = new Dictionary<string, string>();
         public readonly VWProcessorCS Module = new VWProcessorCS();
+        /// <summary>A user name of this host's own, as the device shows requests from earlier hosts too.</summary>
+        public readonly string User = "user" + Interlocked.Increment(ref _hosts);
 
         public Host()
         {
@@ -118,9 +121,9 @@ namespace VWProcessorSharp.Tests
         static Host Connected(DeviceRun device, int secure = 0)
         {
             var host = new Host();
-            host.Module.InitializeConnections(secure, "127.0.0.1", "admin", "secret", 3);
+            host.Module.InitializeConnections(secure, "127.0.0.1", host.User, "secret", 3);
             host.WaitFor("StrOut[1]", "CONNECTED");
-            device.WaitServed("GET /api/v1/routing/canvases");
+            device.WaitServed("GET /api/v1/routing/canvases user=" + host.User);
             host.WaitFor("AnalogOutArray[1][1]", "40");
             return host;
         }
@@ -143,7 +146,7 @@ namespace VWProcessorSharp.Tests
                 device = new DeviceRun();
                 host.WaitFor("StrOut[1]", "CONNECTED");
                 Assert.Equal("1", host["DigitalOut[1]"]);
-                device.WaitServed("GET /api/v1/routing/windows");
+                device.WaitServed("GET /api/v1/routing/windows user=" + host.User);
             }
             finally
             {
@@ -152,17 +155,27 @@ namespace VWProcessorSharp.Tests
         }
 
         [Fact]
-        public void ABadAddressOpensNothing()
+        public void ABadAddressIsLoggedAndOpensNothing()
         {
-            using (var device = new DeviceRun())
+            var host = new Host();
+            var output = new StringWriter();
+            TextWriter console = Console.Out;
+            Console.SetOut(TextWriter.Synchronized(output));
+            try
             {
-                var host = new Host();
+                host.Module.ConsoleCommand("debug -name VWProcessorSharp.VWProcessorCS -on");
                 host.Module.InitializeConnections(0, "10.0.0", "admin", "secret", 3);
-                Assert.Equal("Storyboard 2", host["StrOutArray[1][2]"]);
-                Thread.Sleep(1000);
-                Assert.Null(host["StrOut[1]"]);
-                Assert.Empty(device.Served);
             }
+            finally
+            {
+                host.Module.ConsoleCommand("debug -name VWProcessorSharp.VWProcessorCS -off");
+                Console.SetOut(console);
+            }
+            Assert.Contains("Bad address passed as argument - 10.0.0", output.ToString());
+            Assert.DoesNotContain("CreateHttpConnection,  10.0.0", output.ToString());
+            Assert.DoesNotContain("CreateTCPConnection,  10.0.0", output.ToString());
+            Assert.Equal("Storyboard 2", host["StrOutArray[1][2]"]);
+            Assert.Null(host["StrOut[1]"]);
         }
 
         [Fact]
@@ -175,7 +188,7 @@ namespace VWProcessorSharp.Tests
                 host.WaitFor("StrOutArray[1][2]", "Evening");
                 host.Module.getStoryBoards();
                 host.WaitFor("StrOutArray[1][1]", "Morning");
-                device.WaitServed("GET /api/v1/routing/storyboards user=admin");
+                device.WaitServed("GET /api/v1/routing/storyboards user=" + host.User);
                 Assert.Equal("Storyboard 3", host["StrOutArray[1][3]"]);
             }
         }
