@@ -135,17 +135,17 @@ namespace VWProcessorSharp.Tests
             try
             {
                 Host host = Connected(device);
-                Assert.Equal("1", host["DigitalOut[1]"]);
+                host.WaitFor("DigitalOut[1]", "1");
                 Assert.Equal("Storyboard 3", host["StrOutArray[1][3]"]);
                 host.WaitFor("StrOutArray[2][1]", "HDMI/1");
 
                 device.Dispose();
                 host.WaitFor("StrOut[1]", "DISCONNECTED");
-                Assert.Equal("0", host["DigitalOut[1]"]);
+                host.WaitFor("DigitalOut[1]", "0");
 
                 device = new DeviceRun();
                 host.WaitFor("StrOut[1]", "CONNECTED");
-                Assert.Equal("1", host["DigitalOut[1]"]);
+                host.WaitFor("DigitalOut[1]", "1");
                 device.WaitServed("GET /api/v1/routing/windows user=" + host.User);
             }
             finally
@@ -252,7 +252,7 @@ namespace VWProcessorSharp.Tests
                 Assert.Equal("1", host["DigitalOutArray[1][1]"]);
                 device.WaitServed("PUT /api/v1/routing/canvases/Canvas1 {\"AudioMute\":true}");
                 host.Module.setCanvasMuteToggle(1);
-                Assert.Equal("0", host["DigitalOutArray[1][1]"]);
+                host.WaitFor("DigitalOutArray[1][1]", "0");
                 device.WaitServed("PUT /api/v1/routing/canvases/Canvas1 {\"AudioMute\":false}");
                 Assert.False((bool)device.Device.Value("canvases", 1)["AudioMute"]);
             }
@@ -286,7 +286,7 @@ namespace VWProcessorSharp.Tests
                 host.WaitFor("AnalogOutArray[1][2]", "60");
                 host.WaitFor("DigitalOutArray[1][2]", "1");
                 host.WaitFor("AnalogOutArray[2][1]", "2");
-                Assert.Equal("0", host["AnalogOutArray[2][2]"]);
+                host.WaitFor("AnalogOutArray[2][2]", "0");
                 host.Module.paddingGet();
                 device.WaitServed("GET /api/v1/system/constraints");
             }
