@@ -109,22 +109,15 @@ namespace Crestron.SimplSharp.Net
         {
             var message = new HttpRequestMessage(new HttpMethod(method), request.Url.ToString());
             var content = new ByteArrayContent(Encoding.UTF8.GetBytes(request.ContentString ?? ""));
-            content.Headers.Clear();
             bool hasContent = request.ContentString != null;
+            var headers = request.Header.Select(h => new KeyValuePair<string, string>(h.Name, h.Value)).ToList();
             if (UserName != null && Password != null)
             {
-                message.Headers.TryAddWithoutValidation("Authorization",
+                AddIfMissing(headers, "Authorization",
                     "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(UserName + ":" + Password)));
             }
-            if (UserAgent != null)
-            {
-                message.Headers.TryAddWithoutValidation("User-Agent", UserAgent);
-            }
-            var headers = request.Header.Select(h => new KeyValuePair<string, string>(h.Name, h.Value)).ToList();
-            if (request.Header.ContentType != null && !headers.Any(h => IsNamed(h.Key, "Content-Type")))
-            {
-                headers.Add(new KeyValuePair<string, string>("Content-Type", request.Header.ContentType));
-            }
+            AddIfMissing(headers, "User-Agent", UserAgent);
+            AddIfMissing(headers, "Content-Type", request.Header.ContentType);
             foreach (var h in headers)
             {
                 if (!message.Headers.TryAddWithoutValidation(h.Key, h.Value))
@@ -159,11 +152,16 @@ namespace Crestron.SimplSharp.Net
             return response;
         }
 
-        private static bool IsNamed(string name, string wanted)
+        /// <summary>A client-wide setting goes on the wire only where the request has no such header.</summary>
+        private static void AddIfMissing(List<KeyValuePair<string, string>> headers, string name, string value)
         {
-            return string.Equals(name, wanted, StringComparison.OrdinalIgnoreCase);
+            if (value != null && !headers.Any(h => string.Equals(h.Key, name, StringComparison.OrdinalIgnoreCase)))
+            {
+                headers.Add(new KeyValuePair<string, string>(name, value));
+            }
         }
 
+        /// <summary>Nothing to free: the connection pool is shared.</summary>
         public void Dispose()
         {
         }
