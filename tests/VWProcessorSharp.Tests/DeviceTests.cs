@@ -158,22 +158,22 @@ namespace VWProcessorSharp.Tests
         public void ABadAddressIsLoggedAndOpensNothing()
         {
             var host = new Host();
-            var output = new StringWriter();
-            TextWriter console = Console.Out;
-            Console.SetOut(TextWriter.Synchronized(output));
+            string printed;
             try
             {
-                host.Module.ConsoleCommand("debug -name VWProcessorSharp.VWProcessorCS -on");
-                host.Module.InitializeConnections(0, "10.0.0", "admin", "secret", 3);
+                printed = JanusTests.Printed(() =>
+                {
+                    host.Module.ConsoleCommand("debug -name VWProcessorSharp.VWProcessorCS -on");
+                    host.Module.InitializeConnections(0, "10.0.0", "admin", "secret", 3);
+                });
             }
             finally
             {
                 host.Module.ConsoleCommand("debug -name VWProcessorSharp.VWProcessorCS -off");
-                Console.SetOut(console);
             }
-            Assert.Contains("Bad address passed as argument - 10.0.0", output.ToString());
-            Assert.DoesNotContain("CreateHttpConnection,  10.0.0", output.ToString());
-            Assert.DoesNotContain("CreateTCPConnection,  10.0.0", output.ToString());
+            Assert.Contains("Bad address passed as argument - 10.0.0", printed);
+            Assert.DoesNotContain("CreateHttpConnection,  10.0.0", printed);
+            Assert.DoesNotContain("CreateTCPConnection,  10.0.0", printed);
             Assert.Equal("Storyboard 2", host["StrOutArray[1][2]"]);
             Assert.Null(host["StrOut[1]"]);
         }

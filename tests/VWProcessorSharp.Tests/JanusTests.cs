@@ -34,27 +34,36 @@ namespace VWProcessorSharp.Tests
             return port;
         }
 
-        [Fact]
-        public void ConsoleDebugCommandsStartAndStopPrinters()
+        /// <summary>What the action prints on the console.</summary>
+        internal static string Printed(Action action)
         {
-            var module = new VWProcessorCS();
             var output = new StringWriter();
             TextWriter console = Console.Out;
             Console.SetOut(TextWriter.Synchronized(output));
             try
             {
-                module.ConsoleCommand("debug -all -on");
-                Assert.Contains("VWProcessorSharp.VWProcessorCS: Debugging has been enabled", output.ToString());
+                action();
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+            return output.ToString();
+        }
 
+        [Fact]
+        public void ConsoleDebugCommandsStartAndStopPrinters()
+        {
+            var module = new VWProcessorCS();
+            try
+            {
+                Assert.Contains("VWProcessorSharp.VWProcessorCS: Debugging has been enabled", Printed(() => module.ConsoleCommand("debug -all -on")));
                 module.ConsoleCommand("debug -name VWProcessorSharp.VWProcessorCS -off");
-                output.GetStringBuilder().Clear();
-                module.ConsoleCommand("debug -name Janus.Debug.Manager -on");
-                Assert.DoesNotContain("Debugging has been enabled", output.ToString());
+                Assert.DoesNotContain("Debugging has been enabled", Printed(() => module.ConsoleCommand("debug -name Janus.Debug.Manager -on")));
             }
             finally
             {
                 module.ConsoleCommand("debug -all -off");
-                Console.SetOut(console);
             }
             Assert.Throws<PrinterNameException>(() => Manager.CreatePrinter("a name", null));
         }
