@@ -88,15 +88,15 @@ namespace VWDevice
 
         private void Serve(TcpClient client, bool secure)
         {
-            Stream stream = client.GetStream();
-            lock (_open) _open.Add(stream);
+            Stream network = client.GetStream();
+            Stream stream = network;
+            lock (_open) _open.Add(network);
             try
             {
                 if (secure)
                 {
                     var ssl = new SslStream(stream);
                     ssl.AuthenticateAsServer(_certificate);
-                    lock (_open) _open.Add(ssl);
                     stream = ssl;
                 }
                 var reader = new BufferedStream(stream);
@@ -144,6 +144,7 @@ namespace VWDevice
             }
             finally
             {
+                lock (_open) _open.Remove(network);
                 stream.Dispose();
                 client.Dispose();
             }
