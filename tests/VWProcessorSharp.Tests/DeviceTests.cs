@@ -2,9 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Http;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using VWDevice;
 using Xunit;
 
@@ -204,6 +207,20 @@ namespace VWProcessorSharp.Tests
                 host.WaitFor("AnalogOutArray[2][1]", "1");
                 Assert.True(device.WaitServed("GET /api/v1/system/constraints") < device.WaitServed("POST /api/v1/routing/storyboards/stbd1/Take"));
                 Assert.Equal("Stbd1", (string)device.Device.Value("canvases", 1)["StbdCurrent"]);
+
+                // Another secure client still waiting for its reply holds nothing up.
+                var silent = new TcpListener(IPAddress.Loopback, 0);
+                silent.Start();
+                var other = new Janus.Comms.HTTPSClient();
+                other.Initialise(null, null);
+                Task<string> waiting = Task.Run(() => other.GetRequest("https://127.0.0.1:" + ((IPEndPoint)silent.LocalEndpoint).Port + "/", null));
+                using (silent.AcceptTcpClient())
+                {
+                    host.Module.getStoryBoard(2);
+                    host.WaitFor("StrOutArray[1][2]", "Evening");
+                }
+                silent.Stop();
+                Assert.Null(waiting.Result);
             }
         }
 

@@ -102,14 +102,12 @@ namespace VWProcessorSharp.Tests
             return Convert.ToHexString(MD5.HashData(Encoding.UTF8.GetBytes(text))).ToLowerInvariant();
         }
 
-        [Fact]
-        public void HttpClientAnswersADigestChallengeOnceAndKeepsTheSessionCookie()
+        /// <summary>An HTTP server on 127.0.0.1:port that answers each request with the body the function gives.</summary>
+        static HttpListener Serve(int port, Func<HttpListenerContext, string> answer)
         {
-            int port = FreePort();
             var listener = new HttpListener();
             listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
             listener.Start();
-            int digestAnswers = 0;
             Task.Run(() =>
             {
                 while (listener.IsListening)
@@ -117,37 +115,58 @@ namespace VWProcessorSharp.Tests
                     HttpListenerContext context;
                     try { context = listener.GetContext(); }
                     catch (Exception) { return; }
-                    string auth = context.Request.Headers["Authorization"] ?? "";
-                    string body = "challenged";
-                    if (context.Request.Headers["Cookie"] == "session_id=abc123")
-                    {
-                        body = "in session";
-                    }
-                    else if (auth.StartsWith("Digest "))
-                    {
-                        digestAnswers++;
-                        var f = Regex.Matches(auth.Substring(7), "(\\w+)=\"?([^\",]*)\"?").ToDictionary(m => m.Groups[1].Value, m => m.Groups[2].Value);
-                        string expected = Md5(Md5("user:r:pass") + ":n:" + f["nc"] + ":" + f["cnonce"] + ":auth:" + Md5("GET:/data"));
-                        body = f["response"] == expected && f["uri"] == "/data" ? "authorised" : "wrong digest";
-                        context.Response.Headers.Add("Set-Cookie", "session_id=abc123; Path=/");
-                    }
-                    else
-                    {
-                        context.Response.StatusCode = 401;
-                        context.Response.Headers.Add("XWWW-Authenticate", "Digest realm=\"r\",nonce=\"n\",qop=\"auth\"");
-                    }
-                    byte[] bytes = Encoding.UTF8.GetBytes(body);
+                    byte[] bytes = Encoding.UTF8.GetBytes(answer(context));
                     context.Response.OutputStream.Write(bytes, 0, bytes.Length);
                     context.Response.Close();
                 }
+            });
+            return listener;
+        }
+
+        [Fact]
+        public void HttpClientAnswersADigestChallengeOnceAndKeepsTheSessionCookie()
+        {
+            int port = FreePort();
+            int digestAnswers = 0;
+            HttpListener listener = Serve(port, context =>
+            {
+                string auth = context.Request.Headers["Authorization"] ?? "";
+                string body = "challenged";
+                if (context.Request.Headers["Cookie"] == "session_id=abc=123")
+                {
+                    body = "in session";
+                }
+                else if (context.Request.Url.AbsolutePath == "/theme")
+                {
+                    body = "themed";
+                    context.Response.Headers.Add("Set-Cookie", "theme=dark; Path=/");
+                }
+                else if (auth.StartsWith("Digest "))
+                {
+                    digestAnswers++;
+                    var f = Regex.Matches(auth.Substring(7), "(\\w+)=(?:\"([^\"]*)\"|([^,]*))").ToDictionary(m => m.Groups[1].Value, m => m.Groups[2].Value + m.Groups[3].Value);
+                    string expected = Md5(Md5("user:r, a=b:pass") + ":n:" + f["nc"] + ":" + f["cnonce"] + ":auth:" + Md5("GET:/data"));
+                    body = f["response"] == expected && f["uri"] == "/data" ? "authorised" : "wrong digest";
+                    context.Response.Headers.Add("Set-Cookie", "session_id=abc=123; Path=/");
+                }
+                else
+                {
+                    context.Response.StatusCode = 401;
+                    context.Response.Headers.Add("XWWW-Authenticate", "Digest realm=\"r, a=b\", nonce=\"n\", qop=\"auth\"");
+                }
+                return body;
             });
             try
             {
                 var client = new HTTPClient();
                 client.Initialise("user", "pass");
+                Assert.Equal("themed", client.GetRequest("http://127.0.0.1:" + port + "/theme", null));
                 Assert.Equal("authorised", client.GetRequest("http://127.0.0.1:" + port + "/data?x=1", null));
                 Assert.Equal(1, digestAnswers);
-                Assert.Equal("in session", client.GetRequest("http://127.0.0.1:" + port + "/data", null));
+                var headers = new Dictionary<string, string> { { "Accept", "text/plain" } };
+                Assert.Equal("in session", client.GetRequest("http://127.0.0.1:" + port + "/data", headers));
+                Assert.Equal("in session", client.GetRequest("http://127.0.0.1:" + port + "/data", headers));
+                Assert.Single(headers);
             }
             finally
             {

@@ -7,8 +7,8 @@ using System.Text;
 namespace Janus.Comms
 {
     /// <summary>
-    /// Plain-HTTP transport. Each request uses a new HttpClient. Failures are logged and return
-    /// null instead of throwing.
+    /// Plain-HTTP transport. Each request uses a new HttpClient, disposed when the request ends.
+    /// Failures are logged and return null instead of throwing.
     /// </summary>
     class HTTPClient : HTTPClientBase
     {
@@ -16,10 +16,11 @@ namespace Janus.Comms
         {
             string result = null;
             respHeaders = new Dictionary<string, string>();
+            HttpClient client = null;
 
             try
             {
-                HttpClient client = new HttpClient();
+                client = new HttpClient();
 
                 // Built-in client credentials are used only when the caller supplied no
                 // Authorization header. Otherwise a digest header would be sent alongside them.
@@ -83,6 +84,11 @@ namespace Janus.Comms
             {
                 myDebugger.PrintLine("Exception: " + e);
             }
+            finally
+            {
+                if (null != client)
+                    client.Dispose();
+            }
 
             return result;
         }
@@ -116,12 +122,13 @@ namespace Janus.Comms
             // Throws ArgumentNullException on null postData before the try block, so that error
             // reaches the caller. The bytes are not used afterwards.
             byte[] formContent = System.Text.Encoding.ASCII.GetBytes(postData);
+            HttpClient client = null;
 
             try
             {
                 HttpClientRequest request = new HttpClientRequest();
 
-                HttpClient client = new HttpClient();
+                client = new HttpClient();
 
                 var urlParsed = new UrlParser(url);
 
@@ -143,9 +150,10 @@ namespace Janus.Comms
                             request.Header.ContentType = kvp.Value;
                         else if (kvp.Key == "KeepAlive")
                             client.KeepAlive = kvp.Value == "true";
-                        // Every key is also set as a raw header, including User-Agent and
-                        // KeepAlive, unlike the GET path.
-                        request.Header.SetHeaderValue(kvp.Key, kvp.Value);
+                        // Every other key is also set as a raw header, including User-Agent. As on
+                        // the GET path, KeepAlive is a client setting and not sent on the wire.
+                        if (kvp.Key != "KeepAlive")
+                            request.Header.SetHeaderValue(kvp.Key, kvp.Value);
                     }
                 }
 
@@ -170,9 +178,6 @@ namespace Janus.Comms
                 {
                     result = response.Code.ToString();
                 }
-
-                // The client is not disposed when Dispatch throws.
-                client.Dispose();
             }
             catch (HttpException e)
             {
@@ -181,6 +186,12 @@ namespace Janus.Comms
             catch (System.Exception e)
             {
                 myDebugger.PrintLine("Exception: " + e);
+            }
+            finally
+            {
+                // The client is disposed when Dispatch throws too.
+                if (null != client)
+                    client.Dispose();
             }
 
             myDebugger.PrintLine("Got response: " + result);

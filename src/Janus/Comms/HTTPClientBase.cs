@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using Crestron.SimplSharp.Net.Http;
 using Crestron.SimplSharp.Net.Https;
 using Crestron.SimplSharp.Cryptography;
@@ -155,13 +156,12 @@ namespace Janus.Comms
         }
 
         /// <summary>
-        /// The caller's headers dictionary is changed in place: a Cookie entry is added to it.
-        /// Passing the same dictionary twice while a session is set throws on the duplicate key.
+        /// The Cookie entry goes on a copy of the caller's headers, so the same dictionary can be
+        /// passed again.
         /// </summary>
         public string GetRequest(string url, Dictionary<string, string> headers, out Dictionary<string, string> respHeaders)
         {
-            if (null == headers)
-                headers = new Dictionary<string, string>();
+            headers = null == headers ? new Dictionary<string, string>() : new Dictionary<string, string>(headers);
             if (null != SessionId)
                 headers.Add("Cookie", "session_id=" + SessionId);
 
@@ -195,11 +195,10 @@ namespace Janus.Comms
 
                     dig = dig.Replace("Digest ", "");
                     
-                    // Splits on every '=' and ',' with no quote handling, so a value holding a
-                    // comma or '=' is cut short. A missing realm, nonce or qop throws
-                    // KeyNotFoundException. Keys keep any leading spaces, for example from 'Digest
-                    // realm="x", nonce="y"'.
-                    Dictionary<string, string> parsedChallenge = dig.Split(',').Select(value => value.Split('=')).ToDictionary(pair => pair[0], pair => pair[1].Replace("\"", ""));
+                    // Reads each key=value or key="value" pair, so spaces after commas and a
+                    // quoted value holding a comma or '=' are read whole. A missing realm, nonce
+                    // or qop throws KeyNotFoundException.
+                    Dictionary<string, string> parsedChallenge = Regex.Matches(dig, "(\\w+)=(?:\"([^\"]*)\"|([^,\\s]*))").Cast<Match>().ToDictionary(m => m.Groups[1].Value, m => m.Groups[2].Value + m.Groups[3].Value);
 
                     Dictionary<string, string> digestHeaders = GenerateDigestHeaders(url, parsedChallenge["realm"],
                                                                       parsedChallenge["nonce"], parsedChallenge["qop"]);
@@ -212,12 +211,15 @@ namespace Janus.Comms
                 {
                     challenge = respHeaders["Set-Cookie"];
 
-                    // Splits "session_id=abc; Path=/" into keys "session_id" and " Path". If there
-                    // is no session_id key, this throws.
-                    Dictionary<string, string> parsed = challenge.Split(';').Select(value => value.Split('=')).ToDictionary(pair => pair[0], pair => pair.Length > 1 ? pair[1].Replace(" ", "") : "");
-                    SessionId = parsed["session_id"];
-
-                    myDebugger.PrintLine("Session cookie set");
+                    // Splits "session_id=abc; Path=/" into keys "session_id" and " Path", each at
+                    // its first '='. A cookie other than session_id leaves the session as it is.
+                    Dictionary<string, string> parsed = challenge.Split(';').Select(value => value.Split(new[] { '=' }, 2)).ToDictionary(pair => pair[0], pair => pair.Length > 1 ? pair[1].Replace(" ", "") : "");
+                    string sessionId;
+                    if (parsed.TryGetValue("session_id", out sessionId))
+                    {
+                        SessionId = sessionId;
+                        myDebugger.PrintLine("Session cookie set");
+                    }
                 }
             }
 
@@ -257,14 +259,14 @@ namespace Janus.Comms
          */
         public void SendData(byte[] data)
         {
-            // The bytes are read as an ASCII URL. A null or empty response raises no event.
+            // The bytes are read as an ASCII URL. A null or empty response, or no subscriber,
+            // raises no event.
             string url = Encoding.ASCII.GetString(data, 0, data.Length);
 
             string response = GetRequest(url, null);
 
-            if (response != null && response.Length > 0)
+            if (response != null && response.Length > 0 && null != onReceivedFromNetwork)
             {
-                // Throws NullReferenceException if nothing is subscribed to onReceivedFromNetwork.
                 onReceivedFromNetwork(Encoding.ASCII.GetBytes(response));
             }
         }
@@ -281,17 +283,17 @@ namespace Janus.Comms
                 {
                     case "POST":
                         response = PostRequest(msg.Url, msg.Data, msg.Headers);
-                        if (response != null && response.Length > 0)
+                        if (response != null && response.Length > 0 && null != onReceivedFromNetwork)
                             onReceivedFromNetwork(Encoding.ASCII.GetBytes(response));
                         break;
                     case "PUT":
                         response = PutRequest(msg.Url, msg.Data, msg.Headers);
-                        if (response != null && response.Length > 0)
+                        if (response != null && response.Length > 0 && null != onReceivedFromNetwork)
                             onReceivedFromNetwork(Encoding.ASCII.GetBytes(response));
                         break;
                     case "GET":
                         response = GetRequest(msg.Url, msg.Headers);
-                        if (response != null && response.Length > 0)
+                        if (response != null && response.Length > 0 && null != onReceivedFromNetwork)
                             onReceivedFromNetwork(Encoding.ASCII.GetBytes(response));
                         break;
                 }

@@ -19,14 +19,13 @@ namespace Janus.Comms
             url = url.Replace("http://", "https://");
             string toRet = null;
             respHeaders = new Dictionary<string, string>();
-            // The check and the set below are not atomic, and the flag is static, so it is shared
-            // by every instance.
-            if (testIsDoingIt)
+            // The check and the set below are one atomic step, and the flag belongs to this
+            // instance, whose client it guards.
+            if (1 == System.Threading.Interlocked.Exchange(ref testIsDoingIt, 1))
             {
                 myDebugger.PrintLine(String.Concat("Already doing a request, can't process ", url));
                 return toRet;
             }
-            testIsDoingIt = true;
             try
             {
                 client.HostVerification = true;
@@ -62,10 +61,10 @@ namespace Janus.Comms
             }
             // Reached after both catch blocks too, so the flag is always cleared unless something
             // inside a catch throws.
-            testIsDoingIt = false;
+            testIsDoingIt = 0;
             return toRet;
         }
-        static bool testIsDoingIt = false;
+        int testIsDoingIt = 0;
 
         public override string PostRequest(string url, string postData)
         {
@@ -112,7 +111,8 @@ namespace Janus.Comms
                     foreach (var h in headers)
                     {
                         // These keys also set client-wide properties, and those settings persist
-                        // into later requests on this client.
+                        // into later requests on this client. KeepAlive is a client setting, not a
+                        // real header, so it is not sent on the wire.
                         if (h.Key == "User-Agent")
                             client.UserAgent = h.Value;
                         else if (h.Key == "Content-Type")
@@ -120,7 +120,8 @@ namespace Janus.Comms
                         else if (h.Key == "KeepAlive")
                             client.KeepAlive = h.Value == "true" ? true : false;
 
-                        request.Header.SetHeaderValue(h.Key, h.Value);
+                        if (h.Key != "KeepAlive")
+                            request.Header.SetHeaderValue(h.Key, h.Value);
                     }
                 }
 
