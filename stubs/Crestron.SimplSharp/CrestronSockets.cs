@@ -129,7 +129,9 @@ namespace Crestron.SimplSharp.CrestronSockets
             }
         }
 
-        /// <summary>Sends in the background, in the order called; done gets the bytes sent.</summary>
+        /// <summary>
+        /// Sends in the background, in the order called, so the send is left pending; done gets the bytes sent.
+        /// </summary>
         protected SocketErrorCodes SendAsync(byte[] data, int length, Action<int> done)
         {
             if (_stream == null)
@@ -138,7 +140,7 @@ namespace Crestron.SimplSharp.CrestronSockets
             {
                 _sends = _sends.ContinueWith(t => done(SocketErrorCodes.SOCKET_OK == SendData(data, length) ? length : 0));
             }
-            return SocketErrorCodes.SOCKET_OK;
+            return SocketErrorCodes.SOCKET_OPERATION_PENDING;
         }
 
         /// <summary>One read into IncomingDataBuffer, then done; 0 and a status change when the link ends.</summary>
@@ -209,6 +211,8 @@ namespace Crestron.SimplSharp.CrestronSockets
     /// <summary>TLS over TCP: the server's certificate is checked for host as .NET checks it.</summary>
     public class SecureTCPClient : StreamClient
     {
+        private bool _disposed;
+
         public SecureTCPClient(string host, int port, int bufferSize) : base(host, port, bufferSize) { }
 
         public event SecureTCPClientSocketStatusChangeEventHandler SocketStatusChange;
@@ -228,6 +232,8 @@ namespace Crestron.SimplSharp.CrestronSockets
 
         public SocketErrorCodes ConnectToServerAsync(SecureTCPClientConnectCallback callback)
         {
+            if (_disposed)
+                throw new ObjectDisposedException(GetType().Name);
             return Connect(() => callback(this));
         }
 
@@ -241,9 +247,10 @@ namespace Crestron.SimplSharp.CrestronSockets
             return ReceiveAsync(n => callback(this, n));
         }
 
-        /// <summary>Closes the link; the object stays usable and connects again.</summary>
+        /// <summary>Closes the link for good: a disposed client connects no more.</summary>
         public void Dispose()
         {
+            _disposed = true;
             Close();
         }
     }

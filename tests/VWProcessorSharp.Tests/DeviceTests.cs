@@ -131,13 +131,15 @@ namespace VWProcessorSharp.Tests
             return host;
         }
 
-        [Fact]
-        public void ConnectReportsStatusNamesAndPollAndFollowsTheDevice()
+        [Theory]
+        [InlineData(0)]
+        [InlineData(1)]
+        public void ConnectReportsStatusNamesAndPollAndFollowsTheDevice(int secure)
         {
             var device = new DeviceRun();
             try
             {
-                Host host = Connected(device);
+                Host host = Connected(device, secure);
                 host.WaitFor("DigitalOut[1]", "1");
                 Assert.Equal("Storyboard 3", host["StrOutArray[1][3]"]);
                 host.WaitFor("StrOutArray[2][1]", "HDMI/1");

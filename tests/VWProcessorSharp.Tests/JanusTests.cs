@@ -18,6 +18,7 @@ using Janus.Licensing;
 using Janus.MessageHandler;
 using VWProcessorSharp;
 using Xunit;
+using Socket = Janus.Comms.Socket;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -260,6 +261,8 @@ namespace VWProcessorSharp.Tests
             var connected = new ManualResetEventSlim();
             ws.onReceivedFromNetwork += data => messages.Add(Encoding.UTF8.GetString(data));
             ws.onConnectionStatusChanged += up => { if (up) connected.Set(); };
+            var sent = new BlockingCollection<int>();
+            ws.DataTX += (socket, count) => sent.Add(count);
             ws.ConnectTo("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port, "/ws/v1/");
             using (TcpClient peer = listener.AcceptTcpClient())
             {
@@ -287,8 +290,88 @@ namespace VWProcessorSharp.Tests
                 stream.Write(new byte[] { 0x89, 0 });
                 stream.ReadTimeout = 5000;
                 Assert.Equal(0x8A, stream.ReadByte());
+                int count;
+                Assert.True(sent.TryTake(out count, 5000));
+                Assert.Equal(6, count);
+                stream.ReadExactly(new byte[5]);
+
+                ws.SendData(Encoding.ASCII.GetBytes(new string('y', 70000)));
+                var header = new byte[14];
+                stream.ReadExactly(header);
+                Assert.Equal(new byte[] { 0x81, 0xFF, 0, 0, 0, 0, 0, 1, 0x11, 0x70 }, header.Take(10));
+                var payload = new byte[70000];
+                stream.ReadExactly(payload);
+                Assert.Equal(new string('y', 70000), new string(payload.Select((b, i) => (char)(b ^ header[10 + i % 4])).ToArray()));
             }
             listener.Stop();
+        }
+
+        [Fact]
+        public void WebSocketWithNoStatusListenerConnectsAgainCleanly()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            var ws = new WebSocket();
+            var messages = new BlockingCollection<string>();
+            var states = new BlockingCollection<Socket.J_SocketStatus>();
+            ws.onReceivedFromNetwork += data => messages.Add(Encoding.UTF8.GetString(data));
+            ws.SocketStatusChange += (socket, state) => states.Add(state);
+            Action disconnected = () =>
+            {
+                Socket.J_SocketStatus state;
+                do Assert.True(states.TryTake(out state, 5000)); while (state != Socket.J_SocketStatus.DISCONNECTED);
+            };
+            string message;
+
+            // A refused upgrade closes the link.
+            ws.ConnectTo("127.0.0.1", port, "/ws/v1/");
+            using (TcpClient peer = listener.AcceptTcpClient())
+            {
+                NetworkStream stream = peer.GetStream();
+                ReadUntilBlankLine(stream);
+                stream.Write(Encoding.ASCII.GetBytes("HTTP/1.1 403 Forbidden\r\n\r\n"));
+                stream.ReadTimeout = 5000;
+                Assert.Equal(-1, stream.ReadByte());
+            }
+            disconnected();
+
+            // The link drops before any answer.
+            ws.ConnectTo("127.0.0.1", port, "/ws/v1/");
+            using (TcpClient peer = listener.AcceptTcpClient())
+                ReadUntilBlankLine(peer.GetStream());
+            disconnected();
+
+            // The first frame comes in the same read as the upgrade; then the link drops, and again.
+            foreach (string text in new[] { "a", "b" })
+            {
+                ws.ConnectTo("127.0.0.1", port, "/ws/v1/");
+                using (TcpClient peer = listener.AcceptTcpClient())
+                {
+                    NetworkStream stream = peer.GetStream();
+                    ReadUntilBlankLine(stream);
+                    stream.Write(Encoding.Latin1.GetBytes("HTTP/1.1 101 Switching Protocols\r\n\r\n\u0081\u0001" + text));
+                    Assert.True(messages.TryTake(out message, 5000));
+                    Assert.Equal(text, message);
+                    Assert.False(messages.TryTake(out message, 500));
+                }
+                disconnected();
+            }
+            listener.Stop();
+        }
+
+        [Fact]
+        public void SocketsThatNeverConnectedSendNothingAndDisconnectQuietly()
+        {
+            foreach (Socket socket in new Socket[] { new TCPSocketClient(), new SSLSocketClient(), new UDP() })
+            {
+                var sent = new List<int>();
+                socket.DataTX += (s, count) => sent.Add(count);
+                socket.SendData(new byte[] { 1 });
+                socket.SendDataASync(new byte[] { 1 });
+                socket.Disconnect();
+                Assert.Equal(new[] { 0, 0 }, sent);
+            }
         }
 
         const string DeviceDescription = @"<?xml version=""1.0""?>

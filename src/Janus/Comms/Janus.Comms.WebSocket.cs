@@ -234,17 +234,16 @@ namespace Janus.Comms
 				//Raise event to up our status
 				Raise_SocketStatusChange(this, clientSocketStatus);
 				
-                if (null != dc)
+                // Handlers are unhooked on disconnect, whether or not a status listener exists.
+                if (clientSocketStatus == J_SocketStatus.DISCONNECTED)
                 {
-                    // Handlers are unhooked only on disconnect and only when a status listener
-                    // exists.
-                    if (clientSocketStatus == J_SocketStatus.DISCONNECTED)
+                    if (null != dc)
                     {
                         dc(false);
-                        TcpClient.SocketStatusChange -= pre_negotiated_ConnectionChange;
-                        TcpClient.DataRX -= pre_negotiated_RX;
-                        TcpClient.DataTX -= pre_negotiated_TX;
                     }
+                    TcpClient.SocketStatusChange -= pre_negotiated_ConnectionChange;
+                    TcpClient.DataRX -= pre_negotiated_RX;
+                    TcpClient.DataTX -= pre_negotiated_TX;
                 }
 				
 				
@@ -279,9 +278,24 @@ namespace Janus.Comms
                     {
                         dc(true);
                     }	
+
+                    // Bytes after the blank line are frames that came in the same receive as the
+                    // response; they all lie in this receive, so they go on to the frame parser.
+                    int framed = pre_negotiated_buffer.Length - pre_negotiated_buffer.IndexOf("\r\n\r\n") - 4;
+                    if (framed > 0)
+                    {
+                        RX(j_Socket, theData.Skip(theData.Length - framed).ToArray());
+                    }
                 }
                 else
                 {
+                    // A refused upgrade ends the connection. The handshake handlers are unhooked
+                    // first, so the disconnect is reported once, below.
+                    TcpClient.SocketStatusChange -= pre_negotiated_ConnectionChange;
+                    TcpClient.DataRX -= pre_negotiated_RX;
+                    TcpClient.DataTX -= pre_negotiated_TX;
+                    TcpClient.Disconnect();
+
                     Raise_SocketStatusChange(this, J_SocketStatus.DISCONNECTED);
 
                     if (null != dc)
@@ -303,21 +317,21 @@ namespace Janus.Comms
             myDebugger.PrintLine("ConnectionChange: " + clientSocketStatus);
 			Raise_SocketStatusChange(this, clientSocketStatus);
 			
-            if (null != dc)
+            // All handlers, from both phases, are removed so that a later ConnectTo doesn't add
+            // duplicate subscriptions, whether or not a status listener exists.
+            if (clientSocketStatus == J_SocketStatus.DISCONNECTED)
             {
-                // All handlers, from both phases, are removed so that a later ConnectTo doesn't
-                // add duplicate subscriptions.
-                if (clientSocketStatus == J_SocketStatus.DISCONNECTED)
+                if (null != dc)
                 {
                     dc(false);
-                    TcpClient.DataRX -= RX;
-                    TcpClient.DataTX -= TX;
-
-                    TcpClient.SocketStatusChange -= ConnectionChange;
-                    TcpClient.SocketStatusChange -= pre_negotiated_ConnectionChange;
-                    TcpClient.DataRX -= pre_negotiated_RX;
-                    TcpClient.DataTX -= pre_negotiated_TX;
                 }
+                TcpClient.DataRX -= RX;
+                TcpClient.DataTX -= TX;
+
+                TcpClient.SocketStatusChange -= ConnectionChange;
+                TcpClient.SocketStatusChange -= pre_negotiated_ConnectionChange;
+                TcpClient.DataRX -= pre_negotiated_RX;
+                TcpClient.DataTX -= pre_negotiated_TX;
             }
             
         }
@@ -380,9 +394,13 @@ namespace Janus.Comms
             }
             else
             {
-                // Payloads over 65535 bytes return an empty array and so send nothing; the 64-bit
-                // length form is never written.
-                return new byte[0];
+                // Longer payloads use marker 127 and a 64-bit big-endian length.
+                packet_header = new byte[9];
+                packet_header[0] = 128 | 127;
+                for (int i = 1; i < 9; i++)
+                {
+                    packet_header[i] = (byte)((long)theData.Length >> (8 * (8 - i)));
+                }
             }
 
             Random r = new Random();
@@ -442,7 +460,9 @@ namespace Janus.Comms
                     if ((0 != (RXBuffer[0] >> 4)) && (8 != (RXBuffer[0] >> 4))) //If we've got something other than a Fin Data Packet or a Close Packet, somethings wrong at the sender end.
                     {
                         //Something in the data stream is wrong - close the connection and abandon the Secondary Buffer	
+                        posInBuffer = 0;
                         TcpClient.Disconnect();
+                        return;
                     }
 
                     if (posInBuffer >= 2)
@@ -580,10 +600,12 @@ namespace Janus.Comms
                                     fin_pkt = new byte[0];
                                     break;
                                 case 0x09: //PING
+                                    // The reply echoes the ping's unmasked payload, and byte 0 is
+                                    // replaced with FIN plus opcode 10 (PONG).
+                                    fin_pkt = new byte[packet_length];
+                                    for (i = 0; i < packet_length; i++)
+                                        fin_pkt[i] = (byte)(RXBuffer[pos_in_packet + i] ^ (masking ? pkt_mask[i % 4] : 0));
                                     byte[] pong = ToWebSocketPacket(fin_pkt);
-                                    // The reply replaces byte 0 with FIN plus opcode 10 (PONG).
-                                    // The payload framed here is fin_pkt, not the ping's payload
-                                    // bytes.
                                     pong[0] = 128 | 10; //FIN PONG
                                     TcpClient.SendDataASync(pong);
                                     fin_pkt = new byte[0];

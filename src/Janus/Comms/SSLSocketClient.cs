@@ -8,9 +8,9 @@ namespace Janus.Comms
 {
 
     /// <summary>
-    /// Wraps a single SecureTCPClient, created lazily on the first connect and reused for later
-    /// connects; every status, RX and TX change is raised both through the base Socket events and
-    /// through the CommsInterface events.
+    /// Wraps a SecureTCPClient, created lazily on the first connect and reused for later connects
+    /// until the link ends; every status, RX and TX change is raised both through the base Socket
+    /// events and through the CommsInterface events.
     /// </summary>
     class SSLSocketClient : Socket, SocketClient
     {
@@ -127,8 +127,8 @@ namespace Janus.Comms
         {
             myDebugger.PrintLine("Connect to: " + host + ":" + port + " with a buffer of: " + bufferSize + " bytes");
 
-            // Host, port and buffer size only take effect when the client is first created; later
-            // calls reconnect the existing client and ignore these arguments.
+            // Host, port and buffer size only take effect when a client is created, first or after
+            // the last one ended; while a client exists, calls reconnect it and ignore them.
             if (_client == null)
             {
                 _client = new SecureTCPClient(host, port, bufferSize);
@@ -155,8 +155,9 @@ namespace Janus.Comms
             myDebugger.PrintLine("Disconnecting: " + this.RemoteAddress + ":" + this.Port);
 
             // Whether we have failed to connect to the server or have closed the connection, 
-            // the connection is dead. Disconnect it.
-            _client.DisconnectFromServer();
+            // the connection is dead. Disconnect it, if a connect was ever tried.
+            if (null != _client)
+                _client.DisconnectFromServer();
 
             // Raises DISCONNECTED and false straight away rather than waiting for the socket
             // status callback, so listeners may be told about the disconnect twice.
@@ -175,8 +176,8 @@ namespace Janus.Comms
 
             myDebugger.PrintLine("Attempting synchronous send of " + theData.Length + " bytes");
 
-            //Send the data on the stream in a synchronous fashion (wait)
-            sendStatus = _client.SendData(theData, theData.Length);
+            //Send the data on the stream in a synchronous fashion (wait); no client means not connected
+            sendStatus = null == _client ? SocketErrorCodes.SOCKET_NOT_CONNECTED : _client.SendData(theData, theData.Length);
 
             // On failure the TX event still fires, with a count of 0, so subscribers see every
             // send attempt.
@@ -198,10 +199,10 @@ namespace Janus.Comms
             myDebugger.PrintLine("Attempting asynchronous send of " + theData.Length + " bytes");
 
             //Send the data on the stream in an asynchronous fashion (no-wait), callback gets called when done sending
-            sendStatus = _client.SendDataAsync(theData, theData.Length, _onCrestronSocketSend);
+            sendStatus = null == _client ? SocketErrorCodes.SOCKET_NOT_CONNECTED : _client.SendDataAsync(theData, theData.Length, _onCrestronSocketSend);
 
-            //if operation won't start, create error event...
-            if (SocketErrorCodes.SOCKET_OK != sendStatus)
+            //if operation won't start, create error event; a pending send has started
+            if (SocketErrorCodes.SOCKET_OK != sendStatus && SocketErrorCodes.SOCKET_OPERATION_PENDING != sendStatus)
                 ret = false;
 
             // When the send starts, TX is raised later from _onCrestronSocketSend; here it is
@@ -234,10 +235,9 @@ namespace Janus.Comms
                     isConnected = true;
                     break;
                 default:
-                    // Any status other than connecting or connected disposes the client but keeps
-                    // the reference, so later Connect or ConnectTo calls reuse the same instance
-                    // rather than building a new one.
-                    jstatus = J_SocketStatus.DISCONNECTED; _client.Dispose();
+                    // Any status other than connecting or connected disposes the client and drops
+                    // the reference, so a later Connect or ConnectTo builds a new one.
+                    jstatus = J_SocketStatus.DISCONNECTED; _client.Dispose(); _client = null;
                     break;
             }
 

@@ -154,13 +154,13 @@ namespace Janus.Comms
 		}
 
 		/// <summary>
-		/// Throws if no connect call has been made yet. Listeners get DISCONNECTED even if the
-		/// socket was already down.
+		/// Listeners get DISCONNECTED even if the socket was already down, or never connected.
 		/// </summary>
 		public override void Disconnect() 
 		{
 			myDebugger.PrintLine("Disconnecting: " + this.RemoteAddress + ":" + this.Port);
-			_client.DisconnectFromServer();
+			if (null != _client)
+				_client.DisconnectFromServer();
 			Raise_SocketStatusChange(this, J_SocketStatus.DISCONNECTED);
 			if (_onConnectionStatusChanged != null)
 			{
@@ -171,7 +171,7 @@ namespace Janus.Comms
 		public override void SendData(byte[] theData) {
 			int numSent = 0;
 			myDebugger.PrintLine("Attempting synchronous send of "+theData.Length+" bytes");
-			SocketErrorCodes err = _client.SendData(theData,theData.Length);
+			SocketErrorCodes err = null == _client ? SocketErrorCodes.SOCKET_NOT_CONNECTED : _client.SendData(theData,theData.Length);
 			if (SocketErrorCodes.SOCKET_OK == err)
 			{
 				numSent = theData.Length;
@@ -183,9 +183,10 @@ namespace Janus.Comms
 		{
 			bool sent = true;
 			myDebugger.PrintLine("Attempting asynchronous send of "+theData.Length+" bytes");
-			SocketErrorCodes err = _client.SendDataAsync(theData, theData.Length, _onCrestronSocketSend);
-			// Unlike UDP, SOCKET_OPERATION_PENDING counts as a failure here and raises a TX of 0.
-			if (SocketErrorCodes.SOCKET_OK != err)
+			SocketErrorCodes err = null == _client ? SocketErrorCodes.SOCKET_NOT_CONNECTED : _client.SendDataAsync(theData, theData.Length, _onCrestronSocketSend);
+			// As in UDP, SOCKET_OPERATION_PENDING counts as success, since the byte count arrives
+			// later through _onCrestronSocketSend.
+			if (SocketErrorCodes.SOCKET_OK != err && SocketErrorCodes.SOCKET_OPERATION_PENDING != err)
 				sent=false;
 			if (!sent)
 			{

@@ -81,7 +81,9 @@ namespace Janus.Comms
 		public override void ConnectTo(string host, int port, int bufferSize) 
 		{
 			myDebugger.PrintLine("Connect to: " + host + ":" + port + " with a buffer of: " + bufferSize + " bytes");
-			// Each call builds a new UDPServer and drops the old one without disabling it.
+			// Each call builds a new UDPServer, and the old one is disabled first.
+			if (null != _client)
+				_client.DisableUDPServer();
 			_client = new UDPServer(host, port, bufferSize);
 			_client.EnableUDPServer();
 			// Only one receive is armed at a time. The handler re-arms it after every datagram.
@@ -95,18 +97,19 @@ namespace Janus.Comms
 		}
 
 		/// <summary>
-		/// Throws if ConnectTo has never been called, because _client is still null.
+		/// Reports DISCONNECTED even if ConnectTo has never been called.
 		/// </summary>
 		public override void Disconnect() 
 		{
 			myDebugger.PrintLine("Disconnecting: " + this.RemoteAddress + ":" + this.Port);
-			_client.DisableUDPServer();
+			if (null != _client)
+				_client.DisableUDPServer();
 			Raise_SocketStatusChange(this, J_SocketStatus.DISCONNECTED);
 		}
 
 		public override void SendData(byte[] theData) {
 			int numSent = 0;
-			SocketErrorCodes err = _client.SendData(theData,theData.Length);
+			SocketErrorCodes err = null == _client ? SocketErrorCodes.SOCKET_NOT_CONNECTED : _client.SendData(theData,theData.Length);
 			if (SocketErrorCodes.SOCKET_OK == err)
 			{
 				numSent = theData.Length;
@@ -123,7 +126,7 @@ namespace Janus.Comms
 		{
 			bool sent = true;
 			myDebugger.PrintLine("Attempting asynchronous send of "+theData.Length+" bytes");
-			SocketErrorCodes err = _client.SendDataAsync(theData, theData.Length, _onCrestronSocketSend);
+			SocketErrorCodes err = null == _client ? SocketErrorCodes.SOCKET_NOT_CONNECTED : _client.SendDataAsync(theData, theData.Length, _onCrestronSocketSend);
 			// SOCKET_OPERATION_PENDING counts as success here, since the byte count arrives later
 			// through _onCrestronSocketSend.
 			if (err != SocketErrorCodes.SOCKET_OK &&
