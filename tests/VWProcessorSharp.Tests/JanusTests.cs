@@ -189,18 +189,26 @@ namespace VWProcessorSharp.Tests
         class FakeComms : CommsInterface
         {
             public List<string> Sent = new List<string>();
+            public int Connects;
             public event ConnectionStatusChangedEventHandler onConnectionStatusChanged;
             public event ReceivedFromNetworkEventHandler onReceivedFromNetwork;
 
-            public void Connect() { onConnectionStatusChanged(true); }
+            public void Connect() { Connects++; onConnectionStatusChanged(true); }
             public void Disconnect() { }
             public bool IsConnected { get { return true; } }
             public void SendData(byte[] data) { lock (Sent) Sent.Add(Encoding.UTF8.GetString(data)); }
             public void Reply() { onReceivedFromNetwork(Encoding.UTF8.GetBytes("ok")); }
+            public void Drop() { onConnectionStatusChanged(false); }
         }
 
         class ReplyHandler : MessageHandler
         {
+            public ReplyHandler()
+            {
+                ECHO_CHAR_CONNECTION_TIMEOUT = 100;
+                DEFERRED_CONNECT_TIME = 200;
+            }
+
             protected override string OnHandleInput(string inputBuffer, MessageItem lastSent, out bool more, out bool async)
             {
                 more = false;
@@ -241,6 +249,39 @@ namespace VWProcessorSharp.Tests
             for (int i = 0; i < 50 && comms.Sent.Count < 2; i++)
                 Thread.Sleep(100);
             Assert.Equal(new[] { "subscribe", "next" }, comms.Sent);
+        }
+
+        [Fact]
+        public void SpacedCharactersAreResentUntilEchoed()
+        {
+            var comms = new FakeComms();
+            var handler = new ReplyHandler();
+            handler.Initialize(comms, true, true);
+            handler.OpenComms();
+            handler.AddMessage(new MessageItem("ab", "spaced", 10000));
+            for (int i = 0; i < 50 && comms.Sent.Count < 2; i++)
+                Thread.Sleep(100);
+            comms.Reply();
+            lock (comms.Sent)
+            {
+                Assert.Equal(new[] { "a", "a" }, comms.Sent.Take(2));
+                Assert.Contains("b", comms.Sent);
+            }
+        }
+
+        [Fact]
+        public void ClosingCommsCancelsAPendingReconnect()
+        {
+            var comms = new FakeComms();
+            var handler = new ReplyHandler();
+            handler.Initialize(comms);
+            handler.OpenComms();
+            comms.Drop();
+            handler.CloseComms();
+            Thread.Sleep(600);
+            Assert.Equal(1, comms.Connects);
+            handler.OpenComms();
+            Assert.Equal(2, comms.Connects);
         }
 
         static byte[] ReadUntilBlankLine(NetworkStream stream)

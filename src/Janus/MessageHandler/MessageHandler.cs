@@ -147,7 +147,8 @@ namespace Janus.MessageHandler
 
         /// <summary>
         /// Drops every queued and in-flight message. Disconnect(false) does not refill the queue
-        /// here because it was just cleared beforehand.
+        /// here because it was just cleared beforehand. A reconnect still pending from a drop is
+        /// cancelled; OpenComms connects again.
         /// </summary>
         public void CloseComms()
         {
@@ -166,6 +167,10 @@ namespace Janus.MessageHandler
                 }
                 _lstRetry.Clear();
                 _currentMessage = null;
+                if (_deferredConnectTimer != null)
+                {
+                    _deferredConnectTimer.Stop();
+                }
                 _debug.PrintLine("Diconnect false 1");
                 Disconnect(false);
                 SetConnectState(NOT_CONNECTED);
@@ -248,6 +253,7 @@ namespace Janus.MessageHandler
             {
                 msgItm.TagBlock = BlockTagsType.SINGLE;
             }
+            Double oldestQueueAge;
             try
             {
                 _debug.PrintLine("Locking queue to add message");
@@ -266,6 +272,7 @@ namespace Janus.MessageHandler
                 _lstMessages.Insert(pos, newMessage);
 
                 _debug.PrintLine("Message added to queue: " + msgItm.Tag + " at " + pos + " of " + _lstMessages.Count);
+                oldestQueueAge = _lstMessages.First().getQueueAge();
             }
             finally
             {
@@ -274,9 +281,9 @@ namespace Janus.MessageHandler
             }
             _debug.PrintLine("_connectState  " + _connectState + "   _commsOpen " + _commsOpen);
 
-            // If the oldest queued item has waited over 120 seconds, the reply to the current
-            // message is given up on so the queue can move.
-            if ((_currentMessage != null) && (_lstMessages.Count > 0) && (_lstMessages.First().getQueueAge() > 2 * 60))
+            // If the oldest queued item, read under the lock above, has waited over 120 seconds, the
+            // reply to the current message is given up on so the queue can move.
+            if ((_currentMessage != null) && (oldestQueueAge > 2 * 60))
             {
                 _debug.PrintLine("Queue has been blocked for 2 minutes. Cancelling wait for response to " + _currentMessage.Message.ToString());
                 _currentMessage = null;
@@ -896,12 +903,12 @@ namespace Janus.MessageHandler
             {
                 StopEchoTimer();
                 _echoTimer = new AsyncTimer("EchoTimer");
-                _echoTimer.Callback = new TimerCallback(_onSendHeartbeat);
+                _echoTimer.Callback = new TimerCallback(EchoTimeOut);
                 _echoTimer.CreateTimer(ECHO_CHAR_CONNECTION_TIMEOUT);
             }
         }
 
-        private void EchoTimeOut()
+        private void EchoTimeOut(AsyncTimer firedBy)
         {
             StartEchoTimer();
             Byte[] byteArray = ENCODING.GetBytes(_spacedChar.ToString().ToCharArray());
