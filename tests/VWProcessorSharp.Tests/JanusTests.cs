@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -435,6 +436,30 @@ namespace VWProcessorSharp.Tests
             Assert.Equal("uuid:00.00.90.12.22.ee", device.GetElement("UDN").GetValueAsString());
             Assert.Equal("", device.GetElement("serialNumber").GetValueAsString());
             Assert.ThrowsAny<Exception>(() => device.GetElement("manufacturer"));
+        }
+
+        [Fact]
+        public void UpnpResponsesRaiseOnlyFullyDescribedDevices()
+        {
+            int port = FreePort();
+            string full = DeviceDescription.Replace("<modelName>", "<manufacturer>Maker</manufacturer><manufacturerURL>http://maker.example</manufacturerURL>" +
+                "<modelDescription>Processor</modelDescription><modelNumber>2</modelNumber><modelName>");
+            HttpListener listener = Serve(port, context => context.Request.Url.AbsolutePath == "/full.xml" ? full : DeviceDescription);
+            try
+            {
+                var discoverer = new Janus.Discovery.UpnpDiscoverer();
+                var found = new List<Janus.Discovery.UpnpDevice>();
+                discoverer.DeviceDiscovered += (d, device) => found.Add(device);
+                MethodInfo dataReceive = typeof(Janus.Discovery.UpnpDiscoverer).GetMethod("DataReceive", BindingFlags.NonPublic | BindingFlags.Instance);
+                foreach (string file in new[] { "part.xml", "full.xml" })
+                    dataReceive.Invoke(discoverer, new object[] { null, Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nLOCATION: http://127.0.0.1:" + port + "/" + file + "\r\n\r\n") });
+                Assert.Equal("Maker", Assert.Single(found).Manufacturer);
+                Assert.Equal("127.0.0.1", found[0].Ip);
+            }
+            finally
+            {
+                listener.Close();
+            }
         }
 
         [Fact]

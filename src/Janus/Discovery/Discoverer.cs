@@ -71,10 +71,12 @@ namespace Janus.Discovery
 		/// </summary>
 		protected void RaiseDiscovery(T found) {
 			myDebugger.PrintLine("RaiseDiscovery");
-			if (null != _DeviceDiscovered) {
+			// Read once, so a handler list emptied meanwhile can't turn null between check and call.
+			DiscoveredEventHandler handler = _DeviceDiscovered;
+			if (null != handler) {
 				myDebugger.PrintLine("RaiseDiscovery1");
 				
-				_DeviceDiscovered(this, found);
+				handler(this, found);
 			}
 		}
 

@@ -88,6 +88,9 @@ namespace Janus.Discovery
             myDebugger.PrintLine("Stopping discovery");
             // The timer is not stopped here; that happens when the socket raises DISCONNECTED.
             udp.Disconnect();
+            // The handlers go with it, so a later start subscribes them once again.
+            udp.DataRX -= new Comms.Socket.J_SocketRXEventHandler(DataReceive);
+            udp.SocketStatusChange -= new Comms.Socket.J_SocketStatusChangeEventHandler(OnConnectionChange);
         }
 
         /// <summary>
@@ -130,8 +133,9 @@ namespace Janus.Discovery
         private void TimerCalledBack(Timer.AsyncTimer from)
         {
             // Each callback sends a search, which also replaces the timer, so polling continues
-            // until the socket disconnects.
-            MSearch();
+            // until the socket disconnects; a tick that comes after that sends nothing.
+            if (_discoveryOn)
+                MSearch();
         }
 
         /// <summary>
@@ -209,8 +213,8 @@ namespace Janus.Discovery
 
                                     Xml.Element deviceElement = root.GetElement("device");
 
-                                    // Any missing element makes GetElement throw before device is
-                                    // set, so partly described devices are never raised.
+                                    // Any missing element makes GetElement throw, and the catch
+                                    // drops the device, so partly described devices are never raised.
                                     device = new UpnpDevice();
                                     device.DeviceType = deviceElement.GetElement("deviceType").GetValueAsString();
                                     device.FriendlyName = deviceElement.GetElement("friendlyName").GetValueAsString();
@@ -225,7 +229,7 @@ namespace Janus.Discovery
 
                                     myDebugger.PrintLine("Found " + device.Manufacturer + " " + device.ModelName);
                                 }
-                                catch { }
+                                catch { device = null; }
                                 //Callback all criteria are matched and device is non-null
                                 if (null != device)
                                 {
