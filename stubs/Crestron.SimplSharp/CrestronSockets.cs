@@ -130,7 +130,8 @@ namespace Crestron.SimplSharp.CrestronSockets
         }
 
         /// <summary>
-        /// Sends in the background, in the order called, so the send is left pending; done gets the bytes sent.
+        /// Sends in the background, in the order called, and answers that the send is pending; done
+        /// gets the bytes sent.
         /// </summary>
         protected SocketErrorCodes SendAsync(byte[] data, int length, Action<int> done)
         {

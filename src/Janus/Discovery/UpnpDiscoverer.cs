@@ -214,7 +214,8 @@ namespace Janus.Discovery
                                     Xml.Element deviceElement = root.GetElement("device");
 
                                     // Any missing element makes GetElement throw, and the catch
-                                    // drops the device, so partly described devices are never raised.
+                                    // drops the device, so partly described devices are never
+                                    // raised.
                                     device = new UpnpDevice();
                                     device.DeviceType = deviceElement.GetElement("deviceType").GetValueAsString();
                                     device.FriendlyName = deviceElement.GetElement("friendlyName").GetValueAsString();

@@ -281,8 +281,8 @@ namespace Janus.MessageHandler
             }
             _debug.PrintLine("_connectState  " + _connectState + "   _commsOpen " + _commsOpen);
 
-            // If the oldest queued item, read under the lock above, has waited over 120 seconds, the
-            // reply to the current message is given up on so the queue can move.
+            // If the oldest queued item (read under the lock above) has waited over 120 seconds,
+            // the reply to the current message is given up on so the queue can move.
             if ((_currentMessage != null) && (oldestQueueAge > 2 * 60))
             {
                 _debug.PrintLine("Queue has been blocked for 2 minutes. Cancelling wait for response to " + _currentMessage.Message.ToString());
