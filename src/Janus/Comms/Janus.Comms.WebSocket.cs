@@ -11,19 +11,19 @@ namespace Janus.Comms
 		
         private Printer myDebugger;
         public string DebugSystem { get { return myDebugger.Name; } }
-        private ConnectionStatusChangedEventHandler dc;
+        private ConnectionStatusChangedEventHandler _onConnectionStatusChanged;
         public event ConnectionStatusChangedEventHandler onConnectionStatusChanged
         {
-            add { dc += value; }
-            remove { dc -= value; }
+            add { _onConnectionStatusChanged += value; }
+            remove { _onConnectionStatusChanged -= value; }
         }
 
 
-        private ReceivedFromNetworkEventHandler dd;
+        private ReceivedFromNetworkEventHandler _onReceivedFromNetwork;
         public event ReceivedFromNetworkEventHandler onReceivedFromNetwork
         {
-            add { dd += value; }
-            remove { dd -= value; }
+            add { _onReceivedFromNetwork += value; }
+            remove { _onReceivedFromNetwork -= value; }
         }
 
 
@@ -88,12 +88,12 @@ namespace Janus.Comms
 		#region J_WebSocketOnPongEventHandler
 
 		Janus.Utils.Sync J_WebSocketOnPongEventHandler_Lock = new Janus.Utils.Sync();
-		private J_WebSocketOnPongEventHandler de;
+		private J_WebSocketOnPongEventHandler _pongHandlers;
 
 		private event J_WebSocketOnPongEventHandler _OnPong
 		{
-			add { de += value; }
-			remove { de -= value; }
+			add { _pongHandlers += value; }
+			remove { _pongHandlers -= value; }
 		}
 		
 		/// <summary>
@@ -105,7 +105,7 @@ namespace Janus.Comms
 			add {
 				try {
 					J_WebSocketOnPongEventHandler_Lock.Lock();
-					de += value;
+					_pongHandlers += value;
 				} finally {
 					J_WebSocketOnPongEventHandler_Lock.Unlock();
 				}
@@ -114,7 +114,7 @@ namespace Janus.Comms
 			remove {
 				try {
 					J_WebSocketOnPongEventHandler_Lock.Lock();
-					de -= value;
+					_pongHandlers -= value;
 				} finally {
 					J_WebSocketOnPongEventHandler_Lock.Unlock();
 				}
@@ -165,14 +165,14 @@ namespace Janus.Comms
         /// </summary>
         /// <param name="host">String containing IP Address</param>
         /// <param name="port">TCP/IP port</param>
-        public void Initialise(string host, int port, int bufferSize, string Path)
+        public void Initialise(string host, int port, int bufferSize, string path)
         {
             myDebugger.PrintLine("Initialise ip = " + host + " port = " + port);
 
             _host = host;
             _port = port;
             _bufferSize = bufferSize;
-            _path = Path;
+            _path = path;
         }
 
         void pre_negotiated_ConnectionChange(Socket j_Socket, J_SocketStatus clientSocketStatus)
@@ -237,9 +237,9 @@ namespace Janus.Comms
                 // Handlers are unhooked on disconnect, whether or not a status listener exists.
                 if (clientSocketStatus == J_SocketStatus.DISCONNECTED)
                 {
-                    if (null != dc)
+                    if (null != _onConnectionStatusChanged)
                     {
-                        dc(false);
+                        _onConnectionStatusChanged(false);
                     }
                     TcpClient.SocketStatusChange -= pre_negotiated_ConnectionChange;
                     TcpClient.DataRX -= pre_negotiated_RX;
@@ -274,9 +274,9 @@ namespace Janus.Comms
 
 					Raise_SocketStatusChange(this, J_SocketStatus.CONNECTED);
 
-                    if (null != dc)
+                    if (null != _onConnectionStatusChanged)
                     {
-                        dc(true);
+                        _onConnectionStatusChanged(true);
                     }	
 
                     // Bytes after the blank line are frames that came in the same receive as the
@@ -298,9 +298,9 @@ namespace Janus.Comms
 
                     Raise_SocketStatusChange(this, J_SocketStatus.DISCONNECTED);
 
-                    if (null != dc)
+                    if (null != _onConnectionStatusChanged)
                     {
-                        dc(false);
+                        _onConnectionStatusChanged(false);
                     }                    
                 }
                 pre_negotiated_buffer = "";
@@ -321,9 +321,9 @@ namespace Janus.Comms
             // duplicate subscriptions, whether or not a status listener exists.
             if (clientSocketStatus == J_SocketStatus.DISCONNECTED)
             {
-                if (null != dc)
+                if (null != _onConnectionStatusChanged)
                 {
-                    dc(false);
+                    _onConnectionStatusChanged(false);
                 }
                 TcpClient.DataRX -= RX;
                 TcpClient.DataTX -= TX;
@@ -617,9 +617,9 @@ namespace Janus.Comms
                                         // subscribes or unsubscribes from another thread waits
                                         // until they return.
                                         J_WebSocketOnPongEventHandler_Lock.Lock();
-                                        if (null != (object)de)
+                                        if (null != _pongHandlers)
                                         {
-                                            de(this);
+                                            _pongHandlers(this);
                                         }
                                     }
                                     finally
@@ -650,9 +650,9 @@ namespace Janus.Comms
                 {
 					Raise_RX(this, fin_pkt);
 					
-                    if (null != dd)
+                    if (null != _onReceivedFromNetwork)
                     {
-                        dd(fin_pkt);
+                        _onReceivedFromNetwork(fin_pkt);
                     }		
                     fullyParsedData = new byte[0];
                 }
