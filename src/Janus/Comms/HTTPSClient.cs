@@ -21,7 +21,7 @@ namespace Janus.Comms
             respHeaders = new Dictionary<string, string>();
             // The check and the set below are one atomic step, and the flag belongs to this
             // instance, whose client it guards.
-            if (1 == System.Threading.Interlocked.Exchange(ref testIsDoingIt, 1))
+            if (1 == System.Threading.Interlocked.Exchange(ref requestInProgress, 1))
             {
                 myDebugger.PrintLine(String.Concat("Already doing a request, can't process ", url));
                 return toRet;
@@ -61,10 +61,10 @@ namespace Janus.Comms
             }
             // Reached after both catch blocks too, so the flag is always cleared unless something
             // inside a catch throws.
-            testIsDoingIt = 0;
+            requestInProgress = 0;
             return toRet;
         }
-        int testIsDoingIt = 0;
+        int requestInProgress = 0;
 
         public override string PostRequest(string url, string postData)
         {
@@ -118,7 +118,7 @@ namespace Janus.Comms
                         else if (h.Key == "Content-Type")
                             request.Header.ContentType = h.Value;
                         else if (h.Key == "KeepAlive")
-                            client.KeepAlive = h.Value == "true" ? true : false;
+                            client.KeepAlive = h.Value == "true";
 
                         if (h.Key != "KeepAlive")
                             request.Header.SetHeaderValue(h.Key, h.Value);
