@@ -429,8 +429,8 @@ namespace Janus.MessageHandler
             }
             else if (msg.Message is Janus.Comms.HTTPMsg)
             {
-                ExtendedCommsInterface _wsComms = _comms as ExtendedCommsInterface;
-                _wsComms.SendData(msg.Message);
+                ExtendedCommsInterface extendedComms = _comms as ExtendedCommsInterface;
+                extendedComms.SendData(msg.Message);
             }
             else if (!_characterSpacing)
             {
@@ -505,7 +505,7 @@ namespace Janus.MessageHandler
         private void Disconnect(Boolean discardRetryQueue)
         {
             _debug.PrintLine("Disconnect()");
-            if (_connectState > 0)
+            if (_connectState > NOT_CONNECTED)
             {
                 if ((_connectState == OPERATIONAL) && (_currentMessage != null))
                 {
@@ -658,10 +658,7 @@ namespace Janus.MessageHandler
             _inputBuffer += ENCODING.GetString(rxData, 0, rxData.Length);
             _debug.PrintLine("OnReceivedFromNetwork inputBuffer = " + _inputBuffer);
 
-            if (_hasSerialEcho == false)
-            {
-            }
-            else if (_characterSpacing)
+            if (_hasSerialEcho && _characterSpacing)
             {
                 StopEchoTimer();
                 SendNextSpacedChar();
