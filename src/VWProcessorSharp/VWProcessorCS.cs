@@ -274,12 +274,12 @@ namespace VWProcessorSharp
             if (secure == 1)
             {
                 _commsObject.SSL = true;
-                _commsObject.Initialise(Ip_Address, 443, 32000, _wsURL);
+                _commsObject.Initialise(Ip_Address, 443, Socket.DEFAULT_BUFFERSIZE, _wsURL);
             }
             else
             {
                 _commsObject.SSL = false;
-                _commsObject.Initialise(Ip_Address, 80, 32000, _wsURL);
+                _commsObject.Initialise(Ip_Address, 80, Socket.DEFAULT_BUFFERSIZE, _wsURL);
             }
 
             _msgHandlerWebsocket = new VWProcessorMsgHandlerWebsocket(this);
@@ -437,7 +437,7 @@ namespace VWProcessorSharp
         /// </summary>
         void wsConnectionStateChanged(int newState, int oldState)
         {
-            if (newState == 32767)
+            if (newState == Janus.MessageHandler.MessageHandler.OPERATIONAL)
             {
                 _debug.PrintLine("CONNECTED");
                 if ((!_connected.GetValueOrDefault() && _connected != null) || _connected == null)
@@ -486,15 +486,15 @@ namespace VWProcessorSharp
         {
             if (null != StrOutCallbackFn)
             {
-                StrOutCallbackFn(1, connStatus);
+                StrOutCallbackFn((uint)SerialJoin.CurrentStatus, connStatus);
 
                 if (connStatus == "CONNECTED")
                 {
-                    DigitalOutCallbackFn(1, 1);
+                    DigitalOutCallbackFn((uint)DigitalOutputJoin.IsOk, 1);
                 }
                 else
                 {
-                    DigitalOutCallbackFn(1, 0);
+                    DigitalOutCallbackFn((uint)DigitalOutputJoin.IsOk, 0);
                 }
             }
         }
@@ -505,7 +505,7 @@ namespace VWProcessorSharp
         void sendToWsQueue(string cmd, string tag)
         {
             _debug.PrintLine("sendtoQueue " + cmd);
-            _msgHandlerWebsocket.AddMessage(new MessageItem(cmd, tag, 10000, -2));
+            _msgHandlerWebsocket.AddMessage(new MessageItem(cmd, tag, 10000, Janus.MessageHandler.MessageHandler.EXPECT_NO_RESPONSE));
         }
 
         /// <summary>
@@ -542,7 +542,7 @@ namespace VWProcessorSharp
                         _debug.PrintLine("OnCompleteHttpMessageReceived - StoryBoard Name " + storyboard.sb_value.Name);
 
                         string newPreset = storyboard.id.Replace("Storyboard", "");
-                        StrOutArrayCallbackFn(1, ushort.Parse(newPreset), storyboard.sb_value.Name);
+                        StrOutArrayCallbackFn((uint)SerialArrayJoin.PresetName, ushort.Parse(newPreset), storyboard.sb_value.Name);
                     }
                 }
 
@@ -556,7 +556,7 @@ namespace VWProcessorSharp
                     _debug.PrintLine("OnCompleteHttpMessageReceived - StoryBoard Name " + storyboard.sb_value.Name);
 
                     string newStoryBoard = storyboard.id.Replace("Storyboard", "");
-                    StrOutArrayCallbackFn(1, ushort.Parse(newStoryBoard), storyboard.sb_value.Name);
+                    StrOutArrayCallbackFn((uint)SerialArrayJoin.PresetName, ushort.Parse(newStoryBoard), storyboard.sb_value.Name);
                 }
             }
             else if (lastSent.Tag == GET_CANVASES)
@@ -762,12 +762,12 @@ namespace VWProcessorSharp
         {
             ushort st = state ? (ushort)1 : (ushort)0;
 
-            DigitalOutArrayCallbackFn(1, canvas, st);
+            DigitalOutArrayCallbackFn((uint)DigitalOutputArrayJoin.isMute, canvas, st);
             canvasMute[canvas] = state;
         }
         void updateMuteFb(ushort canvas, ushort state)
         {
-            DigitalOutArrayCallbackFn(1, canvas, state);
+            DigitalOutArrayCallbackFn((uint)DigitalOutputArrayJoin.isMute, canvas, state);
             canvasMute[canvas] = (state == 1);
         }
 
@@ -779,7 +779,7 @@ namespace VWProcessorSharp
             _debug.PrintLine("updateVolumeFb - canvas :: " + canvas);
             _debug.PrintLine("updateVolumeFb - canvas :: " + volume);
             
-            AnalogOutArrayCallbackFn(1, canvas, volume);
+            AnalogOutArrayCallbackFn((uint)AnalogOutArray.volume, canvas, volume);
 
             canvasVolume[canvas] = volume;
             
@@ -796,12 +796,12 @@ namespace VWProcessorSharp
 
         void updateWindowSource(ushort window, string source)
         {
-			StrOutArrayCallbackFn(2, window, source);
+			StrOutArrayCallbackFn((uint)SerialArrayJoin.WindowSource, window, source);
         }
 
         void updateCanvasPreset(ushort canvas, ushort preset)
         {
-			AnalogOutArrayCallbackFn(2, canvas, preset);
+			AnalogOutArrayCallbackFn((uint)AnalogOutArray.PresetSelected, canvas, preset);
         }
 
         /// <summary>
@@ -881,7 +881,7 @@ namespace VWProcessorSharp
         {
             for (int j = 1; j <= MAX_PRESETS; j++)
             {
-                StrOutArrayCallbackFn(1, (uint)j, "Storyboard " + j);
+                StrOutArrayCallbackFn((uint)SerialArrayJoin.PresetName, (uint)j, "Storyboard " + j);
             }
         }
 
@@ -936,7 +936,7 @@ namespace VWProcessorSharp
         {
             _debug.PrintLine("setCanvasVolume");
 
-            if (valueCheck(volume, 100, 0))
+            if (valueCheck(volume, (int)Volumes.MAX, (int)Volumes.MIN))
             {
                 HTTPMsg newMsg = new HTTPMsg();
                 newMsg.Method = "PUT";
@@ -981,17 +981,17 @@ namespace VWProcessorSharp
         /// </summary>
         public void setCanvasVolumeStep(ushort canvas, string action)
         {
-            if (valueCheck(action, canvasVolume[canvas], 100, 0, 2))
+            if (valueCheck(action, canvasVolume[canvas], (int)Volumes.MAX, (int)Volumes.MIN, (int)Volumes.INCREMENT))
             {
                 if (action == "UP")
                 {
-                    int newVolume = canvasVolume[canvas] + 2;
+                    int newVolume = canvasVolume[canvas] + (int)Volumes.INCREMENT;
 
                     setCanvasVolume(canvas, (ushort)newVolume);
                 }
                 else
                 {
-                    int newVolume = canvasVolume[canvas] - 2;
+                    int newVolume = canvasVolume[canvas] - (int)Volumes.INCREMENT;
                     setCanvasVolume(canvas, (ushort)newVolume);
                 }
             }
@@ -999,11 +999,11 @@ namespace VWProcessorSharp
             {
                 if (action == "UP")
                 {
-                    setCanvasVolume(canvas, 100);
+                    setCanvasVolume(canvas, (ushort)Volumes.MAX);
                 }
                 else
                 {
-                    setCanvasVolume(canvas, 0);
+                    setCanvasVolume(canvas, (ushort)Volumes.MIN);
                 }
             }
         }
