@@ -203,7 +203,7 @@ namespace VWProcessorSharp
         /// </summary>
         public void ConsoleCommand(string cmd)
         {
-            string[] args = cmd.ToString().Split(' ');
+            string[] args = cmd.Split(' ');
 
             if (args[0].ToLower().Contains("debug"))
             {
@@ -440,9 +440,9 @@ namespace VWProcessorSharp
             if (newState == Janus.MessageHandler.MessageHandler.OPERATIONAL)
             {
                 _debug.PrintLine("CONNECTED");
-                if ((!_connected.GetValueOrDefault() && _connected != null) || _connected == null)
+                if (_connected != true)
                 {
-                    _connected = (true);
+                    _connected = true;
                     SendConnStatus("CONNECTED", 1);
                     // On each reconnect the subscription is re-sent and a full poll is made, so
                     // feedback reflects state missed while offline.
@@ -453,9 +453,9 @@ namespace VWProcessorSharp
             else
             {
                 _debug.PrintLine("DISCONNECTED");
-                if (_connected.GetValueOrDefault() && _connected != null)
+                if (_connected == true)
                 {
-                    _connected = (false);
+                    _connected = false;
                     SendConnStatus("DISCONNECTED", 0);
                 }
             }

@@ -74,8 +74,6 @@ namespace VWProcessorSharp
         {
             more = false;
             async = false;
-            more = false;
-            async = false;
 
             // Returning null ends the parse loop. Returning "" marks the whole buffer consumed,
             // and the loop then calls again with the empty buffer and stops.
