@@ -202,7 +202,7 @@ namespace Janus.Comms
 		private void _onCrestronSocketChange(TCPClient myTCPClient, SocketStatus clientSocketStatus) 
 		{
 			J_SocketStatus status;
-			bool iConnected = false;
+			bool isConnected = false;
 			myDebugger.PrintLine("_onCrestronSocketChange() - " + clientSocketStatus);
 			// Only SOCKET_STATUS_CONNECTED counts as connected. WAITING maps to CONNECTING, and
 			// every other status maps to DISCONNECTED.
@@ -210,7 +210,7 @@ namespace Janus.Comms
 			{
 				case SocketStatus.SOCKET_STATUS_CONNECTED:
 					status = J_SocketStatus.CONNECTED;
-					iConnected = true;
+					isConnected = true;
 					break;
 				case SocketStatus.SOCKET_STATUS_WAITING:
 					status = J_SocketStatus.CONNECTING;
@@ -224,7 +224,7 @@ namespace Janus.Comms
 
 			if (_onConnectionStatusChanged != null)
 			{
-				_onConnectionStatusChanged(iConnected);
+				_onConnectionStatusChanged(isConnected);
 			}
 
 			// Receiving starts only once the link is up. Each reconnect arms a fresh receive.
